@@ -49,7 +49,6 @@ namespace Windows.Management.Deployment
         // Called when the operation ends, or at once when set after that
         public Action<DeploymentOperation, AsyncStatus> Completed
         {
-            get { return completed; }
             set
             {
                 lock (sync)
