@@ -84,7 +84,7 @@ internal class UpmAppxTool
 
     private static List<string> GetAppxFromReg()
     {
-        List<string> resultAppxMediaTypes = new List<string>();
+        List<string> resultAppxPaths = new List<string>();
 
         string regKeyAppMgr = @"Software\Obrotro\UserProfileManager\RegUwpApps";
 
@@ -107,7 +107,7 @@ internal class UpmAppxTool
                             string appxpath = regKeyUwpApps.GetValue(keyname) as string;
                             if (string.IsNullOrEmpty(appxpath) == false)
                             {
-                                resultAppxMediaTypes.Add(appxpath);
+                                resultAppxPaths.Add(appxpath);
                             }
                         }
                         catch (Exception)
@@ -125,8 +125,8 @@ internal class UpmAppxTool
             AppendLogLine(string.Format("Full Stacktrace: {0}", ex.ToString()));
             // swallow and keep going
         }
-        AppendLogLine(string.Format("Found {0} appx", resultAppxMediaTypes.Count));
-        return resultAppxMediaTypes;
+        AppendLogLine(string.Format("Found {0} appx", resultAppxPaths.Count));
+        return resultAppxPaths;
     }
 
     private static int RegisterPackageByUri(string inputPackageUri)
